@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using ALVALIX.Networking;
 using ALVALIX.Web;
-using Utility;
+using ALVALIX.Utility;
 using UnityEngine;
 using System.Collections.Concurrent;
 
