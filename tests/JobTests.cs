@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http.Headers;
@@ -115,22 +116,60 @@ namespace ALVALIX.Tests
         }
 
         [Fact]
-        public void ThreadedEventsAndEventsSharingOneTimestampArePosted()
+        public void ThreadedEventSentBeforeTheIdIsPostedOnceTheIdArrives()
         {
             var manager = Start();
-            Assert.True(Tick(manager, () => HasIds(manager)));
             var threaded = NewCallStackEvent();
-            var sameTime = new List<CallStackAnalyticsEvent> { NewCallStackEvent(), NewCallStackEvent() };
-            var messages = sameTime.Select(e => e.event_message).Append(threaded.event_message).ToList();
-
+            var message = threaded.event_message;
             manager.SendAnalyticsEvent(threaded, isThreaded: true);
+
+            Assert.True(Tick(manager, () => Posted(message)));
+            Assert.Equal(manager.GetPlatformUserID(), (string)Payload(Lines(message, _from).Single().Text)["user_id"]);
+        }
+
+        [Fact]
+        public void EventsSentTogetherShareOneClientTime()
+        {
+            var manager = Start();
+            var sameTime = new List<CallStackAnalyticsEvent> { NewCallStackEvent(), NewCallStackEvent() };
+            var messages = sameTime.Select(e => e.event_message).ToList();
+
             manager.SendMultipleEventsWithSameTimestamp(sameTime);
 
             Assert.True(Tick(manager, () => messages.All(Posted)));
             var payloads = messages.Select(m => Payload(Lines(m, _from).Single().Text)).ToList();
-            Assert.Equal(manager.GetPlatformUserID(), (string)payloads[2]["user_id"]);
             Assert.Equal((int)payloads[0]["client_time"], (int)payloads[1]["client_time"]);
             Assert.NotEqual((int)payloads[0]["session_order"], (int)payloads[1]["session_order"]);
+        }
+
+        /// <summary>Answers ID requests at once and holds every batch until the test answers it.</summary>
+        private class HeldRequestSender : IRequestSender
+        {
+            public readonly ConcurrentQueue<(LoggerAnalyticsBatch Batch, Action<string, LoggerAnalyticsBatch> OnSucceed)> Sent =
+                new ConcurrentQueue<(LoggerAnalyticsBatch, Action<string, LoggerAnalyticsBatch>)>();
+
+            public void SendBatchRequest(string oculusGraphURL, string endpoint, LoggerAnalyticsBatch batch, Action<string, LoggerAnalyticsBatch> onSucceed, Action<Exception, FailedPostRequest> onFail) =>
+                Sent.Enqueue((batch, onSucceed));
+
+            public void SendIdRequest(string oculusGraphURL, string endpoint, GetIdParams idRequest, Action<string, LoggerAnalyticsBatch> onSucceed, Action<Exception, FailedPostRequest> onFail) =>
+                onSucceed("{\"platform_account_id\":\"1\"}", null);
+        }
+
+        [Fact]
+        public void NoFifthSendStartsWhileFourAreUnanswered()
+        {
+            var sender = new HeldRequestSender();
+            var manager = Start(requestSender: sender);
+            for (var sends = 1; sends <= 5; sends++)
+            {
+                manager.SendAnalyticsEvent(new BaseAnalyticsEvent { logger = "held" });
+                Tick(manager, () => sender.Sent.Count == sends, 1);
+            }
+            Assert.Equal(4, sender.Sent.Count);
+
+            foreach (var (batch, onSucceed) in sender.Sent.ToList())
+                onSucceed("{\"success\":true}", batch);
+            Assert.True(Tick(manager, () => sender.Sent.Count == 5));
         }
 
         [Fact]

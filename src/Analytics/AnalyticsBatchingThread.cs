@@ -35,7 +35,7 @@ namespace ALVALIX.Analytics
         /// per wakeup.
         /// </summary>
         private readonly Queue<LoggerAnalyticsBatch> _failedBatchesToRetry = new Queue<LoggerAnalyticsBatch>();
-        private ConcurrentQueue<BaseAnalyticsEvent> _unsentThreadedEvents = new ConcurrentQueue<BaseAnalyticsEvent>(); //Threaded calls that do not wait for an id to route data properly
+        private ConcurrentQueue<BaseAnalyticsEvent> _unsentThreadedEvents = new ConcurrentQueue<BaseAnalyticsEvent>(); //Threaded calls, kept queued until the id they need to route data properly arrives
         private AnalyticsManager _manager;
         private int _activeSends; //How many batches are currently being sent out
         //Blocking and main thread data
@@ -128,8 +128,7 @@ namespace ALVALIX.Analytics
         {
             lock (_lock)
             {
-                // Pair each call with one OnBatchAttempted. Nothing stops the count from going
-                // below zero.
+                // Pair each call with one OnBatchAttempted.
                 ++_activeSends;
             }
         }
@@ -249,6 +248,7 @@ namespace ALVALIX.Analytics
             bool hasPlatformUserID = !string.IsNullOrEmpty(_manager.PlatformUserID);
             bool hasGameSpecificUserID = !string.IsNullOrEmpty(_manager.GameSpecificUserID);
 
+            var waitingForID = new List<BaseAnalyticsEvent>();
             //Attempt to set up our messages data 
             while (_unsentThreadedEvents.TryDequeue(out BaseAnalyticsEvent newEvent))
             {
@@ -259,6 +259,7 @@ namespace ALVALIX.Analytics
                 {
                     string idType = newEvent.GetIDType().ToString();
                     Debug.LogWarning("[Analytics] Threaded event remains queued because it requires an " + idType + " ID and we dont have one to use.");
+                    waitingForID.Add(newEvent);
                     continue;
                 }
 
@@ -268,6 +269,9 @@ namespace ALVALIX.Analytics
                 //Take our unsent data and set up message for sending
                 batchToSend.AddEvent(newEvent);
             }
+
+            // Requeued after the drain, so a later wakeup takes them once the ID is known.
+            waitingForID.ForEach(_unsentThreadedEvents.Enqueue);
 
             return batchToSend;
         }

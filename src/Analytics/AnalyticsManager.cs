@@ -469,6 +469,7 @@ namespace ALVALIX.Analytics
         
         public void SendBatch(LoggerAnalyticsBatch batch)
         {
+            _analyticsBatchingThread.BatchSent();
             _requestSender.SendBatchRequest(GetGraphAPIUrl(), WebSettings.AnalyticsLoggingEndpoint, batch, OnBatchSuccess, OnBatchFailed);
         }
 
