@@ -37,6 +37,9 @@ namespace ALVALIX.Tests
 
         public void Dispose()
         {
+            // The replies to the last posts arrive first: a reply that comes while Shutdown runs
+            // can find the batching thread already gone.
+            Thread.Sleep(300);
             foreach (var manager in _managers.Where(m => m.GetActiveMode() != AnalyticsSystemModeEnum.UNINITIALIZED))
                 manager.Shutdown();
         }
