@@ -44,7 +44,7 @@ namespace ALVALIX.Tests
                 manager.Shutdown();
         }
 
-        internal static bool Tick(AnalyticsManager manager, Func<bool> until, double seconds = 10)
+        private static bool Tick(AnalyticsManager manager, Func<bool> until, double seconds = 10)
         {
             var end = DateTime.UtcNow.AddSeconds(seconds);
             while (!until())
@@ -57,7 +57,7 @@ namespace ALVALIX.Tests
             return true;
         }
 
-        internal static bool HasIds(AnalyticsManager manager) => !string.IsNullOrEmpty(manager.GetPlatformUserID());
+        private static bool HasIds(AnalyticsManager manager) => !string.IsNullOrEmpty(manager.GetPlatformUserID());
 
         private bool Posted(string text) => Lines(text, _from).Count > 0;
 
