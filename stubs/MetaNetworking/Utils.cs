@@ -30,7 +30,7 @@ namespace OculusStudios.MetaNetworking.Utils
                     await action(cancel);
                     return;
                 }
-                catch (TException) when (attempt < attempts && !cancel.IsCancellationRequested)
+                catch (TException) when (attempt < attempts)
                 {
                 }
             }
