@@ -207,6 +207,8 @@ namespace ALVALIX.Tests
             Assert.False(HasIds(manager) || Posted("log paused"));
 
             manager.SetSystemMode(AnalyticsSystemModeEnum.DISABLED);
+            manager.SetOculusAuthToken(Token);
+            Assert.Equal(AnalyticsSystemModeEnum.DISABLED, manager.GetActiveMode());
             manager.SendAnalyticsEvent(new BaseAnalyticsEvent { logger = "disabled" });
             manager.SetSystemMode(AnalyticsSystemModeEnum.ACTIVE);
             Assert.True(Tick(manager, () => Posted("log paused")));
@@ -221,6 +223,7 @@ namespace ALVALIX.Tests
             manager.SendAnalyticsEvent(new BaseAnalyticsEvent { logger = "before-quit" });
             manager.OnApplicationQuit();
             Assert.NotNull(WaitFor("log before-quit", _from));
+            manager.SetOculusAuthToken(Token);
 
             manager.InitializeAnalytics(Token, "game", 0);
             manager.SendAnalyticsEvent(new BaseAnalyticsEvent { logger = "after-restart" });

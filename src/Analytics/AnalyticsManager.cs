@@ -134,10 +134,10 @@ namespace ALVALIX.Analytics
             
             // With no token the chosen mode is held back and applied by SetOculusAuthToken, and no
             // ID request is queued yet.
+            _activeModeAfterAuth = startingMode;
             if (string.IsNullOrEmpty(oculusAuthToken))
             {
                 Debug.LogWarning("Oculus auth token is missing. System mode will be paused until it is set.");
-                _activeModeAfterAuth = startingMode;
                 _activeMode = AnalyticsSystemModeEnum.PAUSED;
             }
             else
@@ -162,9 +162,10 @@ namespace ALVALIX.Analytics
         public void SetOculusAuthToken(string oculusAuthToken)
         {
             _oculusAuthToken = oculusAuthToken;
-            // This always applies the stored post-auth mode, so a mode set since
-            // InitializeAnalytics is overwritten.
-            _activeMode = _activeModeAfterAuth;
+            // Applies the chosen mode, which InitializeAnalytics and SetSystemMode keep current; an
+            // uninitialized system stays so until InitializeAnalytics.
+            if (_activeMode != AnalyticsSystemModeEnum.UNINITIALIZED)
+                _activeMode = _activeModeAfterAuth;
 
             // If it is resuming from a paused state, we still want to get the analytics ID.
             if (string.IsNullOrEmpty(_gameSpecificRID))
@@ -346,6 +347,7 @@ namespace ALVALIX.Analytics
             }
 
             _activeMode = newMode;
+            _activeModeAfterAuth = newMode;
         }
         
         /// <summary>
@@ -538,11 +540,12 @@ namespace ALVALIX.Analytics
             PureCSharpPool<LoggerAnalyticsBatch>.Return(batch);
             Debug.Log("[Analytics] Batch Success");
 
-            // After Shutdown the batching thread is null, so it must not be touched.
+            // After Shutdown the batching thread is null, so it must not be touched; a Shutdown
+            // on the main thread can also end between this check and the call below.
             if (_activeMode == AnalyticsSystemModeEnum.UNINITIALIZED)
                 return;
             
-            _analyticsBatchingThread.OnBatchAttempted();
+            _analyticsBatchingThread?.OnBatchAttempted();
         }
 
         private void OnBatchFailed(Exception e, FailedPostRequest request)
@@ -559,7 +562,7 @@ namespace ALVALIX.Analytics
             
             // Counts as attempted even when the batch is then requeued, so the in-flight send
             // count drops.
-            _analyticsBatchingThread.OnBatchAttempted();
+            _analyticsBatchingThread?.OnBatchAttempted();
 
             // A batch is retried until its failed count passes three; in DISABLED mode it is
             // discarded at once.
@@ -572,7 +575,7 @@ namespace ALVALIX.Analytics
             
             request.Batch.OnBatchFailed();
             
-            _analyticsBatchingThread.QueueBatch(request.Batch);
+            _analyticsBatchingThread?.QueueBatch(request.Batch);
         }
 
         #endregion

@@ -130,12 +130,11 @@ namespace ALVALIX.Web
             // The auth token always goes first as access_token, so any extra parameters need a
             // leading ampersand.
             var q = $"access_token={auth}{await BuildQueryString(query, false)}";
-            // The builder is static and mutated per call, so concurrent posts share its path and
-            // query.
-            oculusUriBuilder.Path = path;
-            oculusUriBuilder.Query = q;
+            // The static builder keeps only the base URL; each call sets its path and query on its
+            // own copy, so concurrent posts keep their own path and token.
+            var uriBuilder = new UriBuilder(oculusUriBuilder.Uri) { Path = path, Query = q };
 
-            return oculusUriBuilder.Uri;
+            return uriBuilder.Uri;
         }
 
         public static async Task<string> BuildQueryString(Dictionary<string, string> query, bool isFirstParameter)
