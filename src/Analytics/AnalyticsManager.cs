@@ -566,7 +566,7 @@ namespace ALVALIX.Analytics
 
             // A batch is retried until its failed count passes three; in DISABLED mode it is
             // discarded at once.
-            if (GetActiveMode() == AnalyticsSystemModeEnum.DISABLED || request.Batch.FailedAttempts > 3)
+            if (GetActiveMode() == AnalyticsSystemModeEnum.DISABLED || request.Batch.FailedAttempts > LoggerAnalyticsBatch.FAILED_BATCH_RETRIES)
             {
                 Debug.LogError("Batch failed more than 3 times. Throwing away batch.");
                 PureCSharpPool<LoggerAnalyticsBatch>.Return(request.Batch);

@@ -80,7 +80,7 @@ namespace ALVALIX.Analytics
         //Used on a batch failure
         public void OnBatchFailed()
         {
-            // This only counts. Nothing in this class compares it with FAILED_BATCH_RETRIES.
+            // This only counts. AnalyticsManager compares it with FAILED_BATCH_RETRIES.
             _failedAttempts++;
         }
     }
