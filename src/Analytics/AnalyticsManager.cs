@@ -56,7 +56,7 @@ namespace ALVALIX.Analytics
         private long _timeOfNextBatchCheck;
         
         private readonly System.Diagnostics.Stopwatch _sessionStopwatch = new System.Diagnostics.Stopwatch();
-        private uint _sessionRequestCount;
+        private uint _sessionOrder;
         
         private long _nextIdRetrievalTimestamp;
         private bool _idRetrievalActive;
@@ -177,13 +177,13 @@ namespace ALVALIX.Analytics
         /// </summary>
         private void QueueIdRequest(bool isResettingId)
         {
-            var getIdEvent = new GetIdParams
+            var getIdParams = new GetIdParams
             {
                 replace_rid = isResettingId
             };
                 
-            _queuedIdRequests.Enqueue(getIdEvent);
-            Debug.Log($"[Analytics] Queueing Analytics ID request. Replacing ID?: {getIdEvent.replace_rid}");
+            _queuedIdRequests.Enqueue(getIdParams);
+            Debug.Log($"[Analytics] Queueing Analytics ID request. Replacing ID?: {getIdParams.replace_rid}");
         }
 
         /// <summary>
@@ -405,13 +405,13 @@ namespace ALVALIX.Analytics
         {
             _sessionId = Guid.NewGuid().ToString();
             _sessionStopwatch.Restart();
-            _sessionRequestCount = 0;
+            _sessionOrder = 0;
         }
 
         public long GetSessionTimeMS() => _sessionStopwatch.ElapsedMilliseconds;
-        public uint GetSessionOrder() => _sessionRequestCount;
+        public uint GetSessionOrder() => _sessionOrder;
         
-        public void IncrementSessionOrder() => _sessionRequestCount += 1;
+        public void IncrementSessionOrder() => _sessionOrder += 1;
         
         public void OnApplicationQuit()
         {
